@@ -133,6 +133,7 @@ namespace CavemanMagicLauncher
             FlowLayoutPanel menu = new()
             {
                 Dock = DockStyle.Right,
+                Width = 500,
                 AutoScroll = true,
                 BackColor = Color.Transparent,
                 FlowDirection = FlowDirection.TopDown,
@@ -174,14 +175,17 @@ namespace CavemanMagicLauncher
 
                     // These branches must stay in step with the button captions set in
                     // RefreshButtons.
+                    // Only signing in changes what the buttons show, and refreshing them after the
+                    // other branches would replace the status they report.
                     if (!File.Exists(Session))
+                    {
                         ShowLoginWindow();
+                        RefreshButtons();
+                    }
                     else if (File.Exists(DemoGame) || File.Exists(GameExecutable))
                         LaunchGame();
                     else
                         OpenDownloadPage();
-
-                    RefreshButtons();
                 }
                 catch (Exception)
                 {
@@ -199,14 +203,13 @@ namespace CavemanMagicLauncher
                     if (File.Exists(Session))
                         File.Delete(Session);
 
+                    RefreshButtons();
                     launcherStatus.Text = "Signed out.";
                 }
                 catch (Exception ex)
                 {
                     launcherStatus.Text = "Sign out failed: " + ex.Message;
                 }
-
-                RefreshButtons();
             };
             remove.Click += (_, _) =>
             {
@@ -280,8 +283,8 @@ namespace CavemanMagicLauncher
                                                   {
                                                       // Skipped while a Play click is still running, for
                                                       // example when focus returns from the login dialog;
-                                                      // that handler refreshes the buttons itself when it
-                                                      // finishes.
+                                                      // that handler refreshes the buttons itself once the
+                                                      // dialog closes.
                                                       if (play.Enabled) RefreshButtons();
                                                   }; RefreshButtons();
             void RefreshButtons() { bool signedIn = File.Exists(Session); bool demoExists = File.Exists(DemoGame); bool gameExists = demoExists || File.Exists(GameExecutable); play.Text = !signedIn ? "Log in" : gameExists ? "Play" : "Download"; remove.Visible = signedIn && demoExists; signOut.Visible = signedIn; launcherStatus.Text = !signedIn ? "Log in with your Caveman Magic account." : gameExists ? "Ready to play." : "Download the game from the website."; }
