@@ -102,7 +102,7 @@ namespace CavemanMagicLauncher.Tests
             {
                 Form? login = Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Text == "Log in to Caveman Magic");
                 TextBox? address = login == null ? null : All(login).OfType<TextBox>().FirstOrDefault();
-                if (address == null || address.Text.Length == 0)
+                if (address == null)
                     return;
 
                 timer.Stop();
