@@ -122,6 +122,9 @@ namespace CavemanMagicLauncher
             ClientSize = new Size(960, 560);
             MinimumSize = new Size(550, 450);
             StartPosition = FormStartPosition.CenterScreen;
+            // The window already has its handle and position when Load runs, so the start
+            // position has to be applied here.
+            CenterToScreen();
             BackColor = ink;
 
             DoubleBuffered = true;
