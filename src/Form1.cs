@@ -372,11 +372,10 @@ namespace CavemanMagicLauncher
         private void LaunchGame()
         {
             string gameFolder = Path.Combine(AppContext.BaseDirectory, "Game");
-            string gameExecutable = GameExecutable;
 
             // A Play click can reach this method through the demo marker alone, so the executable
             // is checked here as well.
-            if (!File.Exists(gameExecutable))
+            if (!File.Exists(GameExecutable))
             {
                 launcherStatus.Text = "The game build is missing from the Game folder.";
                 return;
@@ -386,7 +385,7 @@ namespace CavemanMagicLauncher
             {
                 // Using the Game folder as the working directory makes relative paths inside the
                 // game resolve against its own folder.
-                Process.Start(new ProcessStartInfo(gameExecutable)
+                Process.Start(new ProcessStartInfo(GameExecutable)
                 {
                     WorkingDirectory = gameFolder,
                     UseShellExecute = true
